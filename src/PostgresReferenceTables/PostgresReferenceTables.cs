@@ -240,8 +240,8 @@ namespace PostgresReferenceTables {
                 // message is sent as 203 characters.
                 returnMessage = returnMessage + eventStr + ": " + messageStr + " | ";
                 //Make sure the number of characters doesn't exceed the eventual 4000 character limit on webservice
-                if (messageStr.Length > 3980)
-                    messageStr = messageStr.Substring(0, 3980);
+                if (returnMessage.Length > 3980)
+                    returnMessage = returnMessage.Substring(0, 3980);
             }
             // Result only moves from true to false and is never reset.
             if (!success)
