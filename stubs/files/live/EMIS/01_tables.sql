@@ -1,0 +1,2 @@
+-- Stand-in reference-table script: makes the table.
+CREATE TABLE IF NOT EXISTS rt_example (code varchar(10) PRIMARY KEY, term varchar(100));
