@@ -133,12 +133,13 @@ namespace EvmeriaIMUpdate_Common {
             var groupElement = findGroup(config, group, log);
             if (groupElement == null)
                 return log;
-            Directory.CreateDirectory(downloadFolder(releaseType, group));
+            string folder = downloadFolder(releaseType, group);
+            Directory.CreateDirectory(folder);
             using (var client = new WebClient()) {
                 foreach (var file in groupElement.Elements("File")) {
                     string url = (string)config.Root.Attribute("FilesUrl") + "/" + releaseType + "/" + group + "/" + file.Value;
                     try {
-                        client.DownloadFile(url, Path.Combine(downloadFolder(releaseType, group), file.Value));
+                        client.DownloadFile(url, Path.Combine(folder, file.Value));
                         log.Add("downloadFiles", "Downloaded " + url, true, true);
                     } catch (Exception ex) {
                         log.Add("downloadFiles", "ERROR: " + url + " could not be downloaded: " + ex.Message, false, true);
