@@ -215,16 +215,14 @@ namespace PostgresReferenceTables {
                     // Create a file to write to.
                     using (StreamWriter sw = File.CreateText(path)) {
                         sw.WriteLine(DateTime.Now + " - Log started");
-                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
-                } else {
-                    using (StreamWriter sw = File.AppendText(path)) {
-                        if (success) {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
-                        } else {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
-                            errorMessages = errorMessages + Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
-                        }
+                }
+                using (StreamWriter sw = File.AppendText(path)) {
+                    if (success) {
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
+                    } else {
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
+                        errorMessages = errorMessages + Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
                     }
                 }
             } catch {
