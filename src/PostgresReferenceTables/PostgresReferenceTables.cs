@@ -29,7 +29,7 @@ namespace PostgresReferenceTables {
         System.Xml.Linq.XDocument Config;
         string SourceConfigDirValue = "NotSet";
         string webReference = "UNKNOWN";
-        int retries = 10;
+        int retries = 3;
         string connectionString = "UNKNOWN";
 
         public PostgresReferenceTables() {
@@ -52,11 +52,11 @@ namespace PostgresReferenceTables {
                     QA = true;
                 } else if (arg.ToLower().Contains("retries")) {
                     try {
-                        // "retries=5" parses here; "/retries=5" still has its slash, throws, and
-                        // the catch strips "/retries=" instead.
-                        retries = int.Parse(arg.ToLower().Replace("retries=", ""));
+                        // The number after "=" is read whatever comes before it, so "retries=5",
+                        // "/retries=5" and "-retries=5" all give 5.
+                        retries = int.Parse(arg.Substring(arg.IndexOf('=') + 1));
                     } catch {
-                        retries = int.Parse(arg.ToLower().Replace("/retries=", ""));
+                        // Without a number the default stays.
                     }
                 }
             }
@@ -170,9 +170,9 @@ namespace PostgresReferenceTables {
         }
         private void WebServiceUpdate() {
             bool whileLoop = false;
-            // Up to 3 attempts, with a 30 s sleep after every failed one, so three failures wait
-            // 90 s in total.
-            int whileMax = 3;
+            // Up to retries attempts (3 unless a retries=N argument says otherwise), with a 30 s
+            // sleep after every failed one, so three failures wait 90 s in total.
+            int whileMax = retries;
             //Update the servers to confirm successful running of this program
             while (!whileLoop && whileMax > 0) {
                 // The message is sent on one line, with apostrophes removed, newlines replaced by
