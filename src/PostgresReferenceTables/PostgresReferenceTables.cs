@@ -247,13 +247,8 @@ namespace PostgresReferenceTables {
         }
         private void LoggingCol(Common.LoggingObjCollection loggingCol) {
             // Entries are logged in collection order, each one updating Result and returnMessage.
-            List<Common.LoggingObj> LoggingCol = loggingCol.ToList();
-            foreach (var col in LoggingCol) {
-                string eventStr = col.EventStr;
-                string messageStr = col.MessageStr;
-                bool success = col.Success;
-                bool returnToDash = col.ReturnToDash;
-                Logging(eventStr, messageStr, success, returnToDash);
+            foreach (var col in loggingCol) {
+                Logging(col.EventStr, col.MessageStr, col.Success, col.ReturnToDash);
                 this.Refresh();
             }
         }
