@@ -40,10 +40,8 @@ namespace PostgresReferenceTables {
         /// Refresh is called.
         /// </summary>
         private void PostgresReferenceTables_Load(object sender, EventArgs e) {
-            string args = "";
             //Set up the environment/ Figure out command line arguments
             foreach (string arg in Environment.GetCommandLineArgs()) {
-                args += arg;
                 // Any argument containing the keyword matches, so "/showui" and "-ShowUI" both
                 // work; an argument containing both keywords only sets showUI.
                 if (arg.ToLower().Contains("showui")) {
