@@ -135,23 +135,23 @@ namespace PostgresReferenceTables {
                         Logging("removePGPassFile", "About to scan C for pgpass.conf files.", true, true);
                         // The cleanup runs after the scripts, for every ID except 9 and 14,
                         // including IDs that matched no group.
-                        var pgpassFile1 = Common.returnFiles(@"c:\", "pgpass.conf");
-                        Logging("removePGPassFile", "There were " + pgpassFile1.Count() + " pgpass.conf files found", true, true);
-                        LoggingCol(Common.removePGPassFile(pgpassFile1));
+                        var cDrivePGPassFiles = Common.returnFiles(@"c:\", "pgpass.conf");
+                        Logging("removePGPassFile", "There were " + cDrivePGPassFiles.Count() + " pgpass.conf files found", true, true);
+                        LoggingCol(Common.removePGPassFile(cDrivePGPassFiles));
 
                         Logging("removePGPassFile", "About to scan User directories for pgpass.conf files.", true, true);
-                        var pgpass2 = Common.returnPGUserRoamingDirectories();
-                        Logging("removePGPassFile", "There were " + pgpass2.Count() + " user directories found", true, true);
+                        var userPGPassFiles = Common.returnPGUserRoamingDirectories();
+                        Logging("removePGPassFile", "There were " + userPGPassFiles.Count() + " user directories found", true, true);
                         Logging("removePGPassFile", "About to scan all user directories for the pgpass.conf file", true, true);
-                        LoggingCol(Common.removePGPassFile(pgpass2));
+                        LoggingCol(Common.removePGPassFile(userPGPassFiles));
 
                         //specific for this system:
                         Logging("removePGPassFile", "About to scan C:\\Postgres\\ for the pgpass.conf file.", true, true);
-                        var pgpass3 = new List<string>();
+                        var postgresPGPassFiles = new List<string>();
                         // This fixed path is passed in directly, whether or not the scans found
                         // it.
-                        pgpass3.Add(@"C:\Postgres\pgpass.conf");
-                        LoggingCol(Common.removePGPassFile(pgpass3));
+                        postgresPGPassFiles.Add(@"C:\Postgres\pgpass.conf");
+                        LoggingCol(Common.removePGPassFile(postgresPGPassFiles));
                     }
                 }
             } else {
